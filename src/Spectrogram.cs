@@ -304,9 +304,9 @@ namespace Spectrogram {
             System.Drawing.SolidBrush[] graybrush;
             System.Drawing.Bitmap Bitmap;
             System.Runtime.InteropServices.GCHandle hBits;
-            // Rows are padded to a multiple of 4 pixels because the Bitmap stride below must be a
-            // multiple of 4; for a width of 101 the row holds 104 entries, plus one extra column.
-            short[,] buf = new short[(_crect.Height + 1), (4 * ((_crect.Width + 3) / 4) + 1)];
+            // Rows are padded to a multiple of 4 pixels; for a width of 101 the row holds 104
+            // entries, plus one extra column.
+            int[,] buf = new int[(_crect.Height + 1), (4 * ((_crect.Width + 3) / 4) + 1)];
             graybrush = new System.Drawing.SolidBrush[17];
             for (int k = 0; k <= 15; k++) {
                 graybrush[k] = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb((255 - (15 * k)), (255 - (15 * k)), (255 - (15 * k))));
@@ -341,20 +341,17 @@ namespace Spectrogram {
                     if ((fy > 50)) {
                         fy = 50;
                     }
-                    // Maps the clamped 0..50 dB onto the full unsigned 16-bit range, 0 to 65535,
-                    // then reinterprets the bits as short so values above 32767 still store
-                    // without overflow.
-                    buf[y, x] = unchecked((short)((ushort)(System.Math.Round(((fy * 65535) 
-                                        / 50)))));
+                    // Maps the clamped 0..50 dB onto the 17 grays, white for silence; bin 0 goes on
+                    // the bottom row.
+                    buf[(_crect.Height - 1 - y), x] = coltable[((int)(System.Math.Round(((fy * 16) / 50))))].ToArgb();
                 }
                 gp.FillRectangle(System.Drawing.Brushes.Red, (_crect.Left + x), (_crect.Height - 1), 1, 1);
             }
             // The array must stay pinned while the Bitmap reads from its address, so the handle is
             // freed only after DrawImage.
             hBits = System.Runtime.InteropServices.GCHandle.Alloc(buf, System.Runtime.InteropServices.GCHandleType.Pinned);
-            // The stride is given in bytes but equals the padded pixel count; with 2-byte pixels
-            // the bitmap reads only the first half of each padded row.
-            Bitmap = new System.Drawing.Bitmap(_crect.Width, _crect.Height, (4 * ((_crect.Width + 3) / 4)), System.Drawing.Imaging.PixelFormat.Format16bppGrayScale, hBits.AddrOfPinnedObject());
+            // The stride is the length of one row of buf in bytes.
+            Bitmap = new System.Drawing.Bitmap(_crect.Width, _crect.Height, (4 * buf.GetLength(1)), System.Drawing.Imaging.PixelFormat.Format32bppRgb, hBits.AddrOfPinnedObject());
             gp.DrawImage(Bitmap, _crect);
             hBits.Free();
         }
