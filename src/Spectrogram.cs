@@ -90,9 +90,14 @@ namespace Spectrogram {
             if ((_wisize > _fftsize)) {
                 _wisize = _fftsize;
             }
+            // At least two samples, so the window below and calcfloor's half-window step are
+            // defined at low sampling rates.
+            if ((_wisize < 2)) {
+                _wisize = 2;
+            }
             _wbuf = new float[(_wisize + 1)];
             for (int i = 0; i <= (_wisize - 1); i++) {
-                // Hamming window; the denominator is zero when the window holds one sample.
+                // Hamming window.
                 _wbuf[i] = ((float)(0.54 - (0.46 * System.Math.Cos(((6.283185307179586 * i) / (_wisize - 1))))));
             }
         }
@@ -102,14 +107,13 @@ namespace Spectrogram {
             double maxsmp = 1;
             double fftsum = 0;
             int first = _firstsample;
-            // Last window start that still leaves a full window plus one sample inside the viewed
-            // range; if NumSamples is smaller than that, the loop runs no times and the floor
-            // comes from maxsmp = 1.
-            int last = ((_firstsample + _numsamples) 
+            // Last window start that still leaves a full window plus one sample inside both the
+            // viewed range and the data; if either is smaller than that, the loop runs no times
+            // and the floor comes from maxsmp = 1.
+            int last = (System.Math.Min((_firstsample + _numsamples), _data.Length) 
                         - (_wisize + 1));
             int n;
-            // Windows overlap by half; a window size of 0 or 1 gives an increment of 0 and the
-            // loop never advances.
+            // Windows overlap by half.
             int increment = ((int)((_wisize / 2)));
             for (n = last, i = first; (increment >= 0 ? (i <= n) : (i >= n)); i = (i + increment)) {
                 // Starting at 1 keeps the sum positive so Log10 never sees zero; maxsmp also
@@ -288,12 +292,16 @@ namespace Spectrogram {
         protected override void OnPaint(System.Windows.Forms.PaintEventArgs e) {
             base.OnPaint(e);
             System.Drawing.Graphics gp = e.Graphics;
-            gp.FillRectangle(new System.Drawing.SolidBrush(this.BackColor), e.ClipRectangle);
+            using (System.Drawing.SolidBrush brush = new System.Drawing.SolidBrush(this.BackColor)) {
+                gp.FillRectangle(brush, e.ClipRectangle);
+            }
             System.Windows.Forms.ControlPaint.DrawBorder3D(gp, this.DisplayRectangle, System.Windows.Forms.Border3DStyle.Raised);
             _crect = this.DisplayRectangle;
             // Leaves a 5-pixel margin inside the raised border.
             _crect.Inflate(-5, -5);
-            gp.FillRectangle(new System.Drawing.SolidBrush(this.ForeColor), _crect);
+            using (System.Drawing.SolidBrush brush = new System.Drawing.SolidBrush(this.ForeColor)) {
+                gp.FillRectangle(brush, _crect);
+            }
             // The background and border are painted even when no data has been set.
             if ((!_datainit)) {
                 return;
@@ -327,9 +335,8 @@ namespace Spectrogram {
                 int samp = ((int)(System.Math.Round((_firstsample + ((x * (_numsamples - _wisize)) / ((double)(_crect.Width)))))));
                 double fy;
                 getwindow(samp, ref sbuf);
-                // Passing half the FFT size means the transform covers only half of sbuf, yielding
-                // fftsize/4 bins.
-                RealFFTPower(ref sbuf, ref mag, ((int)(System.Math.Round(((double)(_fftsize) / 2)))));
+                // The transform covers the whole of sbuf, yielding fftsize/2 bins.
+                RealFFTPower(ref sbuf, ref mag, _fftsize);
                 for (int y = 0; y <= (_crect.Height - 1); y++) {
                     // A zero magnitude gives negative infinity, which the clamp below turns into
                     // 0.
@@ -348,12 +355,20 @@ namespace Spectrogram {
                 gp.FillRectangle(System.Drawing.Brushes.Red, (_crect.Left + x), (_crect.Height - 1), 1, 1);
             }
             // The array must stay pinned while the Bitmap reads from its address, so the handle is
-            // freed only after DrawImage.
+            // freed only after DrawImage, or when it fails.
             hBits = System.Runtime.InteropServices.GCHandle.Alloc(buf, System.Runtime.InteropServices.GCHandleType.Pinned);
-            // The stride is the length of one row of buf in bytes.
-            Bitmap = new System.Drawing.Bitmap(_crect.Width, _crect.Height, (4 * buf.GetLength(1)), System.Drawing.Imaging.PixelFormat.Format32bppRgb, hBits.AddrOfPinnedObject());
-            gp.DrawImage(Bitmap, _crect);
-            hBits.Free();
+            try {
+                // The stride is the length of one row of buf in bytes.
+                using (Bitmap = new System.Drawing.Bitmap(_crect.Width, _crect.Height, (4 * buf.GetLength(1)), System.Drawing.Imaging.PixelFormat.Format32bppRgb, hBits.AddrOfPinnedObject())) {
+                    gp.DrawImage(Bitmap, _crect);
+                }
+            }
+            finally {
+                hBits.Free();
+            }
+            for (int k = 0; k <= 16; k++) {
+                graybrush[k].Dispose();
+            }
         }
     }
 }

@@ -11,8 +11,8 @@ public class SpectrogramTests {
         return s;
     }
 
-    // A 200x150 control: the drawing area is 190x140, so the FFT size is 512 and the 128 bins
-    // (rows from the bottom) are Rate/256 Hz apart.
+    // A 200x150 control: the drawing area is 190x140, so the FFT size is 512 and the 256 bins
+    // (rows from the bottom, the lowest 140 shown) are Rate/512 Hz apart.
     static Spectrogram.Spectrogram Control() {
         return new Spectrogram.Spectrogram { Width = 200, Height = 150, SamplingRate = Rate, NumSamples = 16000 };
     }
@@ -54,7 +54,7 @@ public class SpectrogramTests {
         short[] samples = Tone(16000, 1000);
         view.SetData(ref samples);
         Bitmap fromShorts = Paint(view);
-        Assert.True(Row(fromShorts, 32) < 64);
+        Assert.True(Row(fromShorts, 64) < 64);
         Assert.True(Row(fromShorts, 100) > 192);
         Assert.True(Row(fromShorts, 0) > 192);
 
@@ -64,6 +64,10 @@ public class SpectrogramTests {
         for (int y = 0; y < 150; y += 7)
             for (int x = 0; x < 200; x += 7)
                 Assert.Equal(fromShorts.GetPixel(x, y), fromFloats.GetPixel(x, y));
+
+        // Below about 282 Hz the window would hold fewer than two samples.
+        view.SamplingRate = 200;
+        Paint(view);
     }
 
     [Fact]
@@ -76,7 +80,11 @@ public class SpectrogramTests {
         view.NumSamples = 8000;
         view.SetData(ref samples);
         Bitmap bmp = Paint(view);
-        Assert.True(Row(bmp, 64) < 64);
-        Assert.True(Row(bmp, 16) > 192);
+        Assert.True(Row(bmp, 128) < 64);
+        Assert.True(Row(bmp, 32) > 192);
+
+        // A range that runs past the data shows silence there.
+        view.NumSamples = 10000;
+        Assert.True(Row(Paint(view), 128) < 128);
     }
 }
