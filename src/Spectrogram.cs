@@ -98,7 +98,7 @@ namespace Spectrogram {
             _wbuf = new float[(_wisize + 1)];
             for (int i = 0; i <= (_wisize - 1); i++) {
                 // Hamming window.
-                _wbuf[i] = ((float)(0.54 - (0.46 * System.Math.Cos(((6.283185307179586 * i) / (_wisize - 1))))));
+                _wbuf[i] = ((float)(0.54 - (0.46 * System.Math.Cos(((2 * System.Math.PI * i) / (_wisize - 1))))));
             }
         }
         
@@ -112,10 +112,9 @@ namespace Spectrogram {
             // and the floor comes from maxsmp = 1.
             int last = (System.Math.Min((_firstsample + _numsamples), _data.Length) 
                         - (_wisize + 1));
-            int n;
             // Windows overlap by half.
-            int increment = ((int)((_wisize / 2)));
-            for (n = last, i = first; (increment >= 0 ? (i <= n) : (i >= n)); i = (i + increment)) {
+            int increment = _wisize / 2;
+            for (i = first; i <= last; i = (i + increment)) {
                 // Starting at 1 keeps the sum positive so Log10 never sees zero; maxsmp also
                 // starts at 1 for the same reason.
                 fftsum = 1;
@@ -193,7 +192,7 @@ namespace Spectrogram {
             mmax = 2;
             while ((n > mmax)) {
                 istep = (2 * mmax);
-                theta = (6.283185307179586 / mmax);
+                theta = (2 * System.Math.PI / mmax);
                 wtemp = System.Math.Sin((0.5 * theta));
                 wpr = (-2.0 * (wtemp * wtemp));
                 wpi = System.Math.Sin(theta);
@@ -250,7 +249,7 @@ namespace Spectrogram {
                 xtemp[j] = sig[(j - 1)];
             }
             nOver2 = n >> 1;
-            theta = 3.141592653589793 / (double)nOver2;
+            theta = System.Math.PI / nOver2;
             c2 = -0.5;
             four1(ref xtemp, nOver2);
             wtemp = System.Math.Sin(0.5 * theta);
@@ -261,7 +260,7 @@ namespace Spectrogram {
             np3 = 2 * nOver2 + 3;
             // Untangles the packed complex transform into the spectrum of the real signal, pairing
             // bin i with its mirror n/2+2-i.
-            for (i = 2; (i <= ((int)((nOver2 / 2)))); i++) {
+            for (i = 2; (i <= (nOver2 / 2)); i++) {
                 i1 = i + i - 1;
                 i2 = 1 + i1;
                 i3 = np3 - i2;
@@ -284,8 +283,8 @@ namespace Spectrogram {
             xtemp[1] = ((float)((h1r + xtemp[2])));
             xtemp[2] = ((float)((h1r - xtemp[2])));
             for (j = 0; (j <= (nOver2 - 1)); j++) {
-                mag[j] = ((float)(System.Math.Sqrt(((double)((xtemp[(2 * j + 1)] * xtemp[(2 * j + 1)]) 
-                                + (xtemp[(2 * j + 2)] * xtemp[(2 * j + 2)]))))));
+                mag[j] = ((float)(System.Math.Sqrt((xtemp[(2 * j + 1)] * xtemp[(2 * j + 1)]) 
+                                + (xtemp[(2 * j + 2)] * xtemp[(2 * j + 2)]))));
             }
         }
         
