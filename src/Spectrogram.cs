@@ -309,7 +309,7 @@ namespace Spectrogram {
             calcfloor();
             System.Drawing.Color[] coltable;
             System.Drawing.SolidBrush[] graybrush;
-            System.Drawing.Bitmap Bitmap;
+            System.Drawing.Bitmap bitmap;
             System.Runtime.InteropServices.GCHandle hBits;
             // Rows are padded to a multiple of 4 pixels; for a width of 101 the row holds 104
             // entries, plus one extra column.
@@ -358,8 +358,8 @@ namespace Spectrogram {
             hBits = System.Runtime.InteropServices.GCHandle.Alloc(buf, System.Runtime.InteropServices.GCHandleType.Pinned);
             try {
                 // The stride is the length of one row of buf in bytes.
-                using (Bitmap = new System.Drawing.Bitmap(_crect.Width, _crect.Height, (4 * buf.GetLength(1)), System.Drawing.Imaging.PixelFormat.Format32bppRgb, hBits.AddrOfPinnedObject())) {
-                    gp.DrawImage(Bitmap, _crect);
+                using (bitmap = new System.Drawing.Bitmap(_crect.Width, _crect.Height, (4 * buf.GetLength(1)), System.Drawing.Imaging.PixelFormat.Format32bppRgb, hBits.AddrOfPinnedObject())) {
+                    gp.DrawImage(bitmap, _crect);
                 }
             }
             finally {
